@@ -181,7 +181,9 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Runner
                     this.ChangeStatus(RunnerState.Crashed, _consumersTasks.First(x => x.IsFaulted).Exception);
                 }
 
-                if (_consumersTasks.Any(x => x.IsCanceled) || _tokenSource.Token.IsCancellationRequested)
+                // Stop clears the token source once the consumers are done, which may be before
+                // this check.
+                if (_consumersTasks.Any(x => x.IsCanceled) || _tokenSource?.Token.IsCancellationRequested == true)
                 {
                     this.ChangeStatus(RunnerState.Stopped);
                 }

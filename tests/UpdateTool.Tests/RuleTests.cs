@@ -208,7 +208,7 @@ namespace UpdateTool.Tests
 
         private static string Enrich(Exception exception, string template)
         {
-            var logEvent = new LogEvent(DateTimeOffset.Now, LogEventLevel.Error, exception, new MessageTemplateParser().Parse(template), []);
+            var logEvent = new LogEvent(DateTimeOffset.Now, LogEventLevel.Error, exception, new MessageTemplateParser().Parse(template), [new LogEventProperty("Value", new ScalarValue(5))]);
             new ExceptionEnricher().Enrich(logEvent, new PropertyFactory());
             return ((ScalarValue)logEvent.Properties["CustomMessage"]).Value.ToString();
         }

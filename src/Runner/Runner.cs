@@ -212,9 +212,13 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Runner
                 try
                 {
                     await _consumer.ConsumeAsync(job, cancellationToken).ConfigureAwait(false);
-                    // Setting Completed again after a consumer already set it raises no event,
-                    // since BaseJob ignores unchanged values.
-                    job.Status = JobStatus.Completed;
+                    // A job its consumer marked Failed stays failed; setting Completed again after
+                    // a consumer already set it raises no event, since BaseJob ignores unchanged
+                    // values.
+                    if (job.Status != JobStatus.Failed)
+                    {
+                        job.Status = JobStatus.Completed;
+                    }
                 }
                 catch (Exception e)
                 {

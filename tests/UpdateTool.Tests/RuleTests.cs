@@ -143,6 +143,17 @@ namespace UpdateTool.Tests
         }
 
         [Fact]
+        public void RunnerCountsAJobItsConsumerMarksFailedOnlyAsFailed()
+        {
+            var batches = new Queue<DeviceProfileJob[]>([[new DeviceProfileJob()]]);
+
+            var progress = RunToEnd(() => batches.Count > 0 ? batches.Dequeue() : null, job => job.Status = JobStatus.Failed);
+
+            Assert.Equal(RunnerState.Finished, progress.State);
+            Assert.Equal([1, 0, 1], [progress.JobsCreated, progress.JobsCompleted, progress.JobsFailed]);
+        }
+
+        [Fact]
         public void RunnerCrashesWhenTheProducerThrows()
         {
             var error = new InvalidOperationException("no table");
@@ -229,7 +240,7 @@ namespace UpdateTool.Tests
             public Task<bool> ConsumeAsync(DeviceProfileJob job, CancellationToken token)
             {
                 this.Consume(job);
-                return Task.FromResult(true);
+                return Task.FromResult(job.Status != JobStatus.Failed);
             }
         }
     }

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 
 namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
 {
@@ -113,10 +114,9 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
 
                 if (jobBatchSize.HasValue())
                 {
-                    // A negative value passes this check because only zero and values over 2000
-                    // are rejected.
+                    // Values below 1 and over 2000 are rejected.
                     if (!int.TryParse(jobBatchSize.Value(), out var value)
-                        || value == 0 || value > 2000)
+                        || value < 1 || value > 2000)
                     {
                         Log.Error("Job batch size should be between 1 and 2000 ");
                         Environment.Exit(1);
@@ -126,9 +126,9 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
 
                 if (timeOut.HasValue())
                 {
-                    // As with batch size, only zero and values over 3600 are rejected.
+                    // As with batch size, values below 1 and over 3600 are rejected.
                     if (!int.TryParse(timeOut.Value(), out var value)
-                       || value == 0 || value > 3600)
+                       || value < 1 || value > 3600)
                     {
                         Log.Error("Timeout value batch size should be between 1 and 3600");
                         Environment.Exit(1);
@@ -171,10 +171,13 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
             {
                 Console.WriteLine("Enter command (stop, status, exit): ");
                 var t = Console.ReadLine();
-                // Matching is exact and case-sensitive; any other input, including null at end of
-                // input, just prompts again.
+                // Matching is exact and case-sensitive; any other input just prompts again.
                 switch (t)
                 {
+                    case null:
+                        // Input has ended; the process ends when the runner finishes or crashes.
+                        Thread.Sleep(Timeout.Infinite);
+                        break;
                     case "exit":
                         // Returns without stopping the runner first; use "stop" beforehand to end
                         // running jobs.

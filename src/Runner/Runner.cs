@@ -99,8 +99,9 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Runner
             for (var index = 0; index < _settings.ProducerThreadCount; index++)
             {
                 var ind = index;
+                // Unwrapped like the consumers, so Stop waits for the whole producer loop.
                 _producersTasks.Add(Task.Factory.StartNew(
-                    () => this.RunProducer(ind, _tokenSource.Token), TaskCreationOptions.LongRunning));
+                    () => this.RunProducer(ind, _tokenSource.Token), TaskCreationOptions.LongRunning).Unwrap());
             }
 
             this.ChangeStatus(RunnerState.Running);
@@ -142,17 +143,23 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Runner
 
         /// <summary>
         /// Counters are read without a lock, so the three numbers may come from slightly different
-        /// moments.
+        /// moments; the exceptions are copied under the lock their writers take.
         /// </summary>
-        public ProgressInfo GetProgress() => new ProgressInfo
+        public ProgressInfo GetProgress()
         {
-            JobsCompleted = _completedJobs,
-            JobsCreated = _createdJobs,
-            JobsFailed = _failedJobs,
-            State = this.CurrentStatus,
-            Exceptions = _exceptions.ToList(),
-            Elapsed = this.ElapsedTime
-        };
+            lock (_exceptions)
+            {
+                return new ProgressInfo
+                {
+                    JobsCompleted = _completedJobs,
+                    JobsCreated = _createdJobs,
+                    JobsFailed = _failedJobs,
+                    State = this.CurrentStatus,
+                    Exceptions = _exceptions.ToList(),
+                    Elapsed = this.ElapsedTime
+                };
+            }
+        }
 
         #region Events
 
@@ -288,10 +295,20 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Runner
                 foreach (var job in jobs)
                 {
                     job.Status = JobStatus.Queued;
-                    // TryAdd fails once adding is completed, for example after Stop; such jobs are
-                    // counted as failed.
-                    if (!_queue.TryAdd(job))
+                    // TryAdd throws once adding is completed, for example after Stop; such jobs are
+                    // counted as failed through the same status event the consumers use.
+                    var added = false;
+                    try
                     {
+                        added = _queue.TryAdd(job);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+
+                    if (!added)
+                    {
+                        job.OnStatusChanged += this.Job_OnStatusChanged;
                         job.Status = JobStatus.Failed;
                     }
                 }
@@ -349,9 +366,12 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Runner
                 this.CurrentStatus = status;
             }
 
-            if (ex != null && _exceptions.Count < _exceptions.Capacity)
+            lock (_exceptions)
             {
-                _exceptions.Add(ex);
+                if (ex != null && _exceptions.Count < _exceptions.Capacity)
+                {
+                    _exceptions.Add(ex);
+                }
             }
 
             this.OnStatusChanged?.Invoke(new RunnerStatusChangedEventArgs

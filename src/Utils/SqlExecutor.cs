@@ -22,23 +22,32 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Utils
         }
         public async Task<DbDataReader> ExecuteReaderAsync(string text, CancellationToken token)
         {
-            // The connection is not disposed here; CloseConnection ties its lifetime to the
-            // returned reader, so the caller must dispose the reader.
+            // The connection is disposed here only when no reader comes back; otherwise
+            // CloseConnection ties its lifetime to the returned reader, so the caller must dispose
+            // the reader.
             var connection = new SqlConnection(_connectionString);
             await connection.OpenAsync(token).ConfigureAwait(false);
 
-            // Disposing the command after ExecuteReaderAsync leaves the returned reader and its
-            // connection open.
-            using (var command = new SqlCommand
+            try
             {
-                CommandTimeout = _timeout,
-                CommandText = text,
-                CommandType = CommandType.Text,
-                Connection = connection
-            })
+                // Disposing the command after ExecuteReaderAsync leaves the returned reader and its
+                // connection open.
+                using (var command = new SqlCommand
+                {
+                    CommandTimeout = _timeout,
+                    CommandText = text,
+                    CommandType = CommandType.Text,
+                    Connection = connection
+                })
+                {
+                    var dataReader = await command.ExecuteReaderAsync(CommandBehavior.CloseConnection, token).ConfigureAwait(false);
+                    return dataReader;
+                }
+            }
+            catch
             {
-                var dataReader = await command.ExecuteReaderAsync(CommandBehavior.CloseConnection, token).ConfigureAwait(false);
-                return dataReader;
+                connection.Dispose();
+                throw;
             }
         }
 

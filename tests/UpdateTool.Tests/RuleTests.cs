@@ -154,6 +154,25 @@ namespace UpdateTool.Tests
         }
 
         [Fact]
+        public async Task StopWaitsForABusyProducerAndCountsTheJobsItBringsLateAsFailed()
+        {
+            var busy = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var fake = new FakeWorker { Produce = () => { busy.Set(); release.Wait(); return [new DeviceProfileJob()]; }, Consume = job => { } };
+            var runner = new Runner<DeviceProfileJob>(fake, fake, new RunnerSettings { ConsumerThreadCount = 1 });
+            runner.Start();
+            Assert.True(busy.Wait(10000));
+
+            var stop = runner.Stop();
+            Assert.NotSame(stop, await Task.WhenAny(stop, Task.Delay(500)));
+            release.Set();
+
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(10000)));
+            var progress = runner.GetProgress();
+            Assert.Equal([1, 0, 1], [progress.JobsCreated, progress.JobsCompleted, progress.JobsFailed]);
+        }
+
+        [Fact]
         public void RunnerCrashesWhenTheProducerThrows()
         {
             var error = new InvalidOperationException("no table");
@@ -162,6 +181,19 @@ namespace UpdateTool.Tests
 
             Assert.Equal(RunnerState.Crashed, progress.State);
             Assert.Contains(error, progress.Exceptions);
+        }
+
+        [Fact]
+        public async Task ReadsThatFailAfterOpeningCloseTheirConnection()
+        {
+            using var shard = new Shard();
+            // With one pooled connection, one left open makes the second call wait for the pool.
+            var executor = new SqlExecutor(shard.ConnectionString + ";Max Pool Size=1;Connect Timeout=3", -1);
+
+            for (var attempt = 0; attempt < 2; attempt++)
+            {
+                await Assert.ThrowsAsync<ArgumentException>(() => executor.ExecuteReaderAsync("SELECT 1", CancellationToken.None));
+            }
         }
 
         [Fact]
@@ -235,7 +267,7 @@ namespace UpdateTool.Tests
 
             public Action<DeviceProfileJob> Consume { get; set; }
 
-            public Task<ICollection<DeviceProfileJob>> ProduceAsync(CancellationToken token) => Task.FromResult<ICollection<DeviceProfileJob>>(this.Produce());
+            public Task<ICollection<DeviceProfileJob>> ProduceAsync(CancellationToken token) => Task.Factory.StartNew<ICollection<DeviceProfileJob>>(this.Produce, TaskCreationOptions.LongRunning);
 
             public Task<bool> ConsumeAsync(DeviceProfileJob job, CancellationToken token)
             {

@@ -61,8 +61,9 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Jobs.Test
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                job.Error = e;
                 job.Status = JobStatus.Failed;
             }
 

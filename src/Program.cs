@@ -24,12 +24,12 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
 
         private static Dictionary<string, Func<Options, ISqlExecutor, IRunner>> Register() => new Dictionary<string, Func<Options, ISqlExecutor, IRunner>>(StringComparer.InvariantCultureIgnoreCase)
         {
-            {"deviceProfiles", (opt,sql )=>new Runner<DeviceProfileJob>(new DeviceProfileProducer(opt.JobOptions,sql), new DeviceProfileConsumer(opt.JobOptions,sql),opt.RunnerSettings) as IRunner },
-            {"deviceProfileFacets", (opt,sql )=>new Runner<DeviceProfileFacetsJob>(new DeviceProfileFacetsProducer(opt.JobOptions,sql), new DeviceProfileFacetsConsumer(opt.JobOptions,sql),opt.RunnerSettings) as IRunner },
-            {"contacts", (opt,sql )=>new Runner<ContactInfoJob>(new ContactInfoProducer(opt.JobOptions,sql), new ContactInfoConsumer(opt.JobOptions,sql),opt.RunnerSettings) as IRunner },
-            {"contactIdentifierIndexes", (opt,sql )=>new Runner<ContactIdentifiersIndexJob>(new ContactIdentifiersIndexProducer(opt.JobOptions,sql,2000), new ContactIdentifiersIndexConsumer(opt.JobOptions,sql),opt.RunnerSettings) as IRunner },
-            {"contactPercentile", (opt,sql )=>new Runner<ContactPercentileJob>(new ContactPercentileProducer(opt.JobOptions,sql), new PercentileConsumer(sql),opt.RunnerSettings) as IRunner },
-            {"interactionPercentile", (opt,sql )=>new Runner<InteractionPercentileJob>(new InteractionPercentileProducer(opt.JobOptions,sql),new PercentileConsumer(sql),opt.RunnerSettings)as IRunner }
+            {"deviceProfiles", (opt,sql )=>new Runner<DeviceProfileJob>(new DeviceProfileProducer(opt.JobOptions,sql), new DeviceProfileConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
+            {"deviceProfileFacets", (opt,sql )=>new Runner<DeviceProfileFacetsJob>(new DeviceProfileFacetsProducer(opt.JobOptions,sql), new DeviceProfileFacetsConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
+            {"contacts", (opt,sql )=>new Runner<ContactInfoJob>(new ContactInfoProducer(opt.JobOptions,sql), new ContactInfoConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
+            {"contactIdentifierIndexes", (opt,sql )=>new Runner<ContactIdentifiersIndexJob>(new ContactIdentifiersIndexProducer(opt.JobOptions,sql,2000), new ContactIdentifiersIndexConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
+            {"contactPercentile", (opt,sql )=>new Runner<ContactPercentileJob>(new ContactPercentileProducer(opt.JobOptions,sql), new PercentileConsumer(sql),opt.RunnerSettings) },
+            {"interactionPercentile", (opt,sql )=>new Runner<InteractionPercentileJob>(new InteractionPercentileProducer(opt.JobOptions,sql),new PercentileConsumer(sql),opt.RunnerSettings) }
         };
         static void Main(string[] args)
         {
@@ -183,8 +183,7 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
                         // running jobs.
                         return 0;
                     case "status":
-                        var progressInfo = runner.GetProgress();
-                        PrintProgress(progressInfo);
+                        PrintProgress(runner.GetProgress());
                         break;
                     case "stop":
                         // Blocks the console loop until the runner has stopped.

@@ -36,8 +36,7 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Utils
             {
                 // The token is passed both to the query and to the retryer, so cancelling also
                 // stops further retries.
-                var result = await _executor.ExecuteNonQueryAsync(query, token).ConfigureAwait(false);
-                return result;
+                return await _executor.ExecuteNonQueryAsync(query, token).ConfigureAwait(false);
             }, token);
         }
 
@@ -45,8 +44,7 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Utils
         {
             return _retryer.ExecuteAsync(async () =>
             {
-                var result = await _executor.ExecuteReaderAsync(text, token).ConfigureAwait(false);
-                return result;
+                return await _executor.ExecuteReaderAsync(text, token).ConfigureAwait(false);
             }, token);
         }
     }

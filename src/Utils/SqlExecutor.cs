@@ -40,8 +40,7 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Utils
                     Connection = connection
                 })
                 {
-                    var dataReader = await command.ExecuteReaderAsync(CommandBehavior.CloseConnection, token).ConfigureAwait(false);
-                    return dataReader;
+                    return await command.ExecuteReaderAsync(CommandBehavior.CloseConnection, token).ConfigureAwait(false);
                 }
             }
             catch

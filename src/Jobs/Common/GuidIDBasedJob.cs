@@ -71,8 +71,6 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Jobs.Common
         {
             _idFieldName = idFieldName;
 
-            _idFieldName = idFieldName;
-
             // The doubled braces leave a {0:D} placeholder that CreateQueryCommand fills with the
             // start id.
             _query =

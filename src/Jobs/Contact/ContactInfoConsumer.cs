@@ -92,7 +92,7 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Jobs.Contact
         {
             StringBuilder builder = new StringBuilder();
             int currentItemCount = 0;
-            QueryResult result = new QueryResult() { IsSuccess = true }; ;
+            QueryResult result = new QueryResult() { IsSuccess = true };
             foreach (var kvp in data)
             {
                 currentItemCount++;

@@ -79,8 +79,7 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Jobs.Test
             // Generate is made generic over Guid before invocation.
             var method = generator.GetType().GetMethod("Generate")?.MakeGenericMethod(typeof(Guid));
 
-            Func<Guid, byte[]> func = value => (byte[]) method.Invoke(generator, new object[] {value});
-            return func;
+            return value => (byte[]) method.Invoke(generator, new object[] {value});
         }
     }
 }

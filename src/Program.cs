@@ -27,7 +27,7 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
             {"deviceProfiles", (opt,sql )=>new Runner<DeviceProfileJob>(new DeviceProfileProducer(opt.JobOptions,sql), new DeviceProfileConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
             {"deviceProfileFacets", (opt,sql )=>new Runner<DeviceProfileFacetsJob>(new DeviceProfileFacetsProducer(opt.JobOptions,sql), new DeviceProfileFacetsConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
             {"contacts", (opt,sql )=>new Runner<ContactInfoJob>(new ContactInfoProducer(opt.JobOptions,sql), new ContactInfoConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
-            {"contactIdentifierIndexes", (opt,sql )=>new Runner<ContactIdentifiersIndexJob>(new ContactIdentifiersIndexProducer(opt.JobOptions,sql,2000), new ContactIdentifiersIndexConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
+            {"contactIdentifierIndexes", (opt,sql )=>new Runner<ContactIdentifiersIndexJob>(new ContactIdentifiersIndexProducer(opt.JobOptions,sql,opt.JobOptions.ReadBatchSize), new ContactIdentifiersIndexConsumer(opt.JobOptions,sql),opt.RunnerSettings) },
             {"contactPercentile", (opt,sql )=>new Runner<ContactPercentileJob>(new ContactPercentileProducer(opt.JobOptions,sql), new PercentileConsumer(sql),opt.RunnerSettings) },
             {"interactionPercentile", (opt,sql )=>new Runner<InteractionPercentileJob>(new InteractionPercentileProducer(opt.JobOptions,sql),new PercentileConsumer(sql),opt.RunnerSettings) }
         };

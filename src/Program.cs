@@ -170,9 +170,9 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
             while (true)
             {
                 Console.WriteLine("Enter command (stop, status, exit): ");
-                var t = Console.ReadLine();
+                var input = Console.ReadLine();
                 // Matching is exact and case-sensitive; any other input just prompts again.
-                switch (t)
+                switch (input)
                 {
                     case null:
                         // Input has ended; the process ends when the runner finishes or crashes.
@@ -192,13 +192,13 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool
                 }
             }
         }
-        private static void PrintProgress(ProgressInfo propInfo)
+        private static void PrintProgress(ProgressInfo progressInfo)
         {
-            Log.Information(string.Join(" ", propInfo.State, "elapsed: ", propInfo.Elapsed, "created jobs:", propInfo.JobsCreated, "failed jobs:", propInfo.JobsFailed, "completed jobs:", propInfo.JobsCompleted));
+            Log.Information(string.Join(" ", progressInfo.State, "elapsed: ", progressInfo.Elapsed, "created jobs:", progressInfo.JobsCreated, "failed jobs:", progressInfo.JobsFailed, "completed jobs:", progressInfo.JobsCompleted));
 
-            if (propInfo.Exceptions.Count > 0)
+            if (progressInfo.Exceptions.Count > 0)
             {
-                foreach (var ex in propInfo.Exceptions)
+                foreach (var ex in progressInfo.Exceptions)
                 {
                     Log.Error(ex, $"{ex}");
                 }

@@ -32,9 +32,9 @@ namespace Sitecore.Xdb.Collection.SqlProvider.Data.UpdateTool.Jobs
 
         public async Task<ICollection<TJob>> ProduceAsync(CancellationToken token)
         {
-            var queryBuilder = this.CreateQueryCommand(_startFrom);
+            var query = this.CreateQueryCommand(_startFrom);
 
-            using (var reader = await _executor.ExecuteReaderAsync(queryBuilder, token).ConfigureAwait(false))
+            using (var reader = await _executor.ExecuteReaderAsync(query, token).ConfigureAwait(false))
             {
                 if (!reader.HasRows)
                 {
